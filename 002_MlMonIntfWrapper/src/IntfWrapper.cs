@@ -1,0 +1,160 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace MlMonIntfWrapper
+{
+    public class IntfWrapper : INotifyPropertyChanged, IDisposable
+    {
+        private PropertyChangedEventHandler propertyChanged;
+
+        unsafe private CMlMonIntf* pMlMonIntf;
+
+        private Thread thread;
+
+        private bool threadRun;
+
+        private bool uiUpdate;
+
+        private double[] _Peakmeter;
+
+        private byte _bWAVE;
+
+        private byte _bASIO;
+
+        private byte _bSPDIF;
+
+        private uint _ulSampleRate;
+
+        private unsafe void ReleaseNative()
+        {
+            // The flag is cleared before Join, and Join returns before the native object is freed,
+            // so the polling thread is finished before the pointer goes away.
+            threadRun = false;
+            thread.Join();
+            CMlMonIntf* ptr = pMlMonIntf;
+            if (ptr != null)
+            {
+                CMlMonIntf* ptr2 = ptr;
+                Module1.gf(ptr2);
+                Module1.delete((void*)ptr2);
+                // Nulling the pointer makes a repeated release skip the native free.
+                pMlMonIntf = null;
+            }
+        }
+
+        public unsafe string GetDeviceName()
+        {
+            // The null-terminated characters are copied into a managed string.
+            return new string(Module1.ge(pMlMonIntf));
+        }
+
+        public void ThreadStop()
+        {
+            thread.Suspend();
+        }
+
+        public unsafe void SetReset()
+        {
+            Module1.gd(pMlMonIntf);
+        }
+
+        public void OnPropertyChanged(string PropertyName)
+        {
+            raise_PropertyChanged(this, new PropertyChangedEventArgs(PropertyName));
+        }
+
+        public double[] Peakmeter
+        {
+            [CompilerGenerated]
+            get
+            {
+                // This is the same array the class holds, not a copy.
+                return _Peakmeter;
+            }
+        }
+
+        public byte bWAVE
+        {
+            [CompilerGenerated]
+            get
+            {
+                return _bWAVE;
+            }
+        }
+
+        public byte bASIO
+        {
+            [CompilerGenerated]
+            get
+            {
+                return _bASIO;
+            }
+        }
+
+        public byte bSPDIF
+        {
+            [CompilerGenerated]
+            get
+            {
+                return _bSPDIF;
+            }
+        }
+
+        public uint ulSampleRate
+        {
+            [CompilerGenerated]
+            get
+            {
+                return _ulSampleRate;
+            }
+        }
+
+        public virtual event PropertyChangedEventHandler PropertyChanged
+        {
+            // Synchronized locks on this instance, so add and remove do not lose each other's
+            // changes.
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [CompilerGenerated]
+            add
+            {
+                propertyChanged = (PropertyChangedEventHandler)Delegate.Combine(propertyChanged, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [CompilerGenerated]
+            remove
+            {
+                propertyChanged = (PropertyChangedEventHandler)Delegate.Remove(propertyChanged, value);
+            }
+        }
+
+        [CompilerGenerated]
+        protected virtual void raise_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // The local copy keeps a concurrent remove from nulling the handler between the check
+            // and the call.
+            PropertyChangedEventHandler propertyChangedEventHandler = propertyChanged;
+            if (propertyChangedEventHandler != null)
+            {
+                propertyChangedEventHandler(sender, e);
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // The native monitor is released only on the disposing path.
+            if (disposing)
+            {
+                ReleaseNative();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
