@@ -28,6 +28,48 @@ namespace MlMonIntfWrapper
 
         private uint _ulSampleRate;
 
+        private byte _bAnaOut;
+
+        public unsafe IntfWrapper(string deviceId)
+        {
+            CMlMonIntf* ptr = (CMlMonIntf*)Module1.@new(sizeof(CMlMonIntf));
+            fixed (char* id = deviceId)
+            {
+                pMlMonIntf = Module1.ga(ptr, id);
+            }
+            _bAnaOut = pMlMonIntf->ucAnaOut;
+            threadRun = true;
+            // A background thread never keeps the process alive, whether running or suspended.
+            thread = new Thread(ThreadProc);
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        private unsafe void ThreadProc()
+        {
+            while (threadRun)
+            {
+                Module1.gb(pMlMonIntf);
+                // A new array each poll, so that a binding to Peakmeter sees the change.
+                double[] peakmeter = new double[pMlMonIntf->nChannels];
+                for (int i = 0; i < peakmeter.Length; i++)
+                {
+                    peakmeter[i] = pMlMonIntf->dPeak[i];
+                }
+                _Peakmeter = peakmeter;
+                _bWAVE = pMlMonIntf->ucWAVE;
+                _bASIO = pMlMonIntf->ucASIO;
+                _bSPDIF = pMlMonIntf->ucSPDIF;
+                _ulSampleRate = pMlMonIntf->ulSampleRate;
+                OnPropertyChanged("Peakmeter");
+                OnPropertyChanged("bWAVE");
+                OnPropertyChanged("bASIO");
+                OnPropertyChanged("bSPDIF");
+                OnPropertyChanged("ulSampleRate");
+                Thread.Sleep(100);
+            }
+        }
+
         private unsafe void ReleaseNative()
         {
             // The flag is cleared before Join, and Join returns before the native object is freed,
@@ -54,6 +96,16 @@ namespace MlMonIntfWrapper
         public void ThreadStop()
         {
             thread.Suspend();
+        }
+
+        public void ThreadStart()
+        {
+            // Suspend is asynchronous: a thread that is still SuspendRequested is resumed as well,
+            // and a running thread is left alone.
+            if ((thread.ThreadState & (ThreadState.Suspended | ThreadState.SuspendRequested)) != 0)
+            {
+                thread.Resume();
+            }
         }
 
         public unsafe void SetReset()
@@ -109,6 +161,15 @@ namespace MlMonIntfWrapper
             get
             {
                 return _ulSampleRate;
+            }
+        }
+
+        public byte bAnaOut
+        {
+            [CompilerGenerated]
+            get
+            {
+                return _bAnaOut;
             }
         }
 
