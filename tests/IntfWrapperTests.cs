@@ -100,12 +100,14 @@ namespace MlMonTests
             wrapper.ThreadStart();
             WaitFor(() => _events > held);
 
-            // At once after ThreadStop, while the suspension may still be pending.
+            // At once after ThreadStop, before the thread has paused.
             wrapper.ThreadStop();
             wrapper.ThreadStart();
             held = _events;
             WaitFor(() => _events > held + 20);
 
+            // Released while the console is closed.
+            wrapper.ThreadStop();
             AssertDisposes(wrapper);
         }
 

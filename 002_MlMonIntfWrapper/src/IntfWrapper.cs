@@ -16,6 +16,8 @@ namespace MlMonIntfWrapper
 
         private bool threadRun;
 
+        private ManualResetEvent threadResume = new ManualResetEvent(true);
+
         private bool uiUpdate;
 
         private double[] _Peakmeter;
@@ -39,7 +41,7 @@ namespace MlMonIntfWrapper
             }
             _bAnaOut = pMlMonIntf->ucAnaOut;
             threadRun = true;
-            // A background thread never keeps the process alive, whether running or suspended.
+            // A background thread never keeps the process alive, whether running or paused.
             thread = new Thread(ThreadProc);
             thread.IsBackground = true;
             thread.Start();
@@ -67,14 +69,17 @@ namespace MlMonIntfWrapper
                 OnPropertyChanged("bSPDIF");
                 OnPropertyChanged("ulSampleRate");
                 Thread.Sleep(100);
+                // ThreadStop pauses the loop here, between polls, where it holds no lock.
+                threadResume.WaitOne();
             }
         }
 
         private unsafe void ReleaseNative()
         {
-            // The flag is cleared before Join, and Join returns before the native object is freed,
-            // so the polling thread is finished before the pointer goes away.
+            // The flag is cleared and a paused thread let go before Join, and Join returns before the
+            // native object is freed, so the polling thread is finished before the pointer goes away.
             threadRun = false;
+            threadResume.Set();
             thread.Join();
             CMlMonIntf* ptr = pMlMonIntf;
             if (ptr != null)
@@ -95,17 +100,12 @@ namespace MlMonIntfWrapper
 
         public void ThreadStop()
         {
-            thread.Suspend();
+            threadResume.Reset();
         }
 
         public void ThreadStart()
         {
-            // Suspend is asynchronous: a thread that is still SuspendRequested is resumed as well,
-            // and a running thread is left alone.
-            if ((thread.ThreadState & (ThreadState.Suspended | ThreadState.SuspendRequested)) != 0)
-            {
-                thread.Resume();
-            }
+            threadResume.Set();
         }
 
         public unsafe void SetReset()
