@@ -37,7 +37,7 @@ namespace MlMonIntfWrapper
             CMlMonIntf* ptr = (CMlMonIntf*)Module1.@new(sizeof(CMlMonIntf));
             fixed (char* id = deviceId)
             {
-                pMlMonIntf = Module1.ga(ptr, id);
+                pMlMonIntf = Module1.Open(ptr, id);
             }
             _bAnaOut = pMlMonIntf->ucAnaOut;
             threadRun = true;
@@ -51,7 +51,7 @@ namespace MlMonIntfWrapper
         {
             while (threadRun)
             {
-                Module1.gb(pMlMonIntf);
+                Module1.Poll(pMlMonIntf);
                 // A new array each poll, so that a binding to Peakmeter sees the change.
                 double[] peakmeter = new double[pMlMonIntf->nChannels];
                 for (int i = 0; i < peakmeter.Length; i++)
@@ -85,7 +85,7 @@ namespace MlMonIntfWrapper
             if (ptr != null)
             {
                 CMlMonIntf* ptr2 = ptr;
-                Module1.gf(ptr2);
+                Module1.Close(ptr2);
                 Module1.delete((void*)ptr2);
                 // Nulling the pointer makes a repeated release skip the native free.
                 pMlMonIntf = null;
@@ -95,7 +95,7 @@ namespace MlMonIntfWrapper
         public unsafe string GetDeviceName()
         {
             // The null-terminated characters are copied into a managed string.
-            return new string(Module1.ge(pMlMonIntf));
+            return new string(Module1.GetDeviceName(pMlMonIntf));
         }
 
         public void ThreadStop()
@@ -110,7 +110,7 @@ namespace MlMonIntfWrapper
 
         public unsafe void SetReset()
         {
-            Module1.gd(pMlMonIntf);
+            Module1.SetReset(pMlMonIntf);
         }
 
         public void OnPropertyChanged(string PropertyName)

@@ -50,16 +50,16 @@ namespace MlMonIntfWrapper
         }
 
         // CMlMonIntf::CMlMonIntf(deviceId): opens the device and reads it once
-        public static CMlMonIntf* ga(CMlMonIntf* pThis, char* deviceId)
+        public static CMlMonIntf* Open(CMlMonIntf* pThis, char* deviceId)
         {
             *pThis = default(CMlMonIntf);
             pThis->szPath = (char*)Marshal.StringToHGlobalUni(new string(deviceId));
-            gb(pThis);
+            Poll(pThis);
             return pThis;
         }
 
-        // Poll: reads the device again; a key that is missing keeps its last value
-        public static void gb(CMlMonIntf* pThis)
+        // Reads the device again; a key that is missing keeps its last value
+        public static void Poll(CMlMonIntf* pThis)
         {
             using (var reader = new StreamReader(new FileStream(new string(pThis->szPath), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
@@ -106,20 +106,19 @@ namespace MlMonIntfWrapper
             }
         }
 
-        // SetReset: puts the device into firmware update mode
-        public static void gd(CMlMonIntf* pThis)
+        // Puts the device into firmware update mode
+        public static void SetReset(CMlMonIntf* pThis)
         {
             File.AppendAllText(new string(pThis->szPath), Environment.NewLine + "reset=1");
         }
 
-        // GetDeviceName
-        public static char* ge(CMlMonIntf* pThis)
+        public static char* GetDeviceName(CMlMonIntf* pThis)
         {
             return pThis->szName;
         }
 
         // CMlMonIntf::~CMlMonIntf(): closes the device
-        public static void gf(CMlMonIntf* pThis)
+        public static void Close(CMlMonIntf* pThis)
         {
             Marshal.FreeHGlobal((IntPtr)pThis->szPath);
             pThis->szPath = null;
