@@ -81,12 +81,10 @@ namespace MlMonIntfWrapper
             threadRun = false;
             threadResume.Set();
             thread.Join();
-            CMlMonIntf* ptr = pMlMonIntf;
-            if (ptr != null)
+            if (pMlMonIntf != null)
             {
-                CMlMonIntf* ptr2 = ptr;
-                Module1.Close(ptr2);
-                Module1.delete((void*)ptr2);
+                Module1.Close(pMlMonIntf);
+                Module1.delete(pMlMonIntf);
                 // Nulling the pointer makes a repeated release skip the native free.
                 pMlMonIntf = null;
             }
