@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace MlMonIntfWrapper
@@ -118,7 +117,6 @@ namespace MlMonIntfWrapper
 
         public double[] Peakmeter
         {
-            [CompilerGenerated]
             get
             {
                 // This is the same array the class holds, not a copy.
@@ -128,7 +126,6 @@ namespace MlMonIntfWrapper
 
         public byte bWAVE
         {
-            [CompilerGenerated]
             get
             {
                 return _bWAVE;
@@ -137,7 +134,6 @@ namespace MlMonIntfWrapper
 
         public byte bASIO
         {
-            [CompilerGenerated]
             get
             {
                 return _bASIO;
@@ -146,7 +142,6 @@ namespace MlMonIntfWrapper
 
         public byte bSPDIF
         {
-            [CompilerGenerated]
             get
             {
                 return _bSPDIF;
@@ -155,7 +150,6 @@ namespace MlMonIntfWrapper
 
         public uint ulSampleRate
         {
-            [CompilerGenerated]
             get
             {
                 return _ulSampleRate;
@@ -164,7 +158,6 @@ namespace MlMonIntfWrapper
 
         public byte bAnaOut
         {
-            [CompilerGenerated]
             get
             {
                 return _bAnaOut;
@@ -176,20 +169,17 @@ namespace MlMonIntfWrapper
             // Synchronized locks on this instance, so add and remove do not lose each other's
             // changes.
             [MethodImpl(MethodImplOptions.Synchronized)]
-            [CompilerGenerated]
             add
             {
                 propertyChanged = (PropertyChangedEventHandler)Delegate.Combine(propertyChanged, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            [CompilerGenerated]
             remove
             {
                 propertyChanged = (PropertyChangedEventHandler)Delegate.Remove(propertyChanged, value);
             }
         }
 
-        [CompilerGenerated]
         protected virtual void raise_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // The local copy keeps a concurrent remove from nulling the handler between the check
@@ -201,7 +191,7 @@ namespace MlMonIntfWrapper
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // The native monitor is released only on the disposing path.
             if (disposing)
