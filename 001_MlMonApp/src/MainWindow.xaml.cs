@@ -29,7 +29,7 @@ namespace MlMonApp
         private static extern bool ChangeWindowMessageFilter(uint msg, uint flags);
 
         [DllImport("user32.dll")]
-        private static extern bool SetProp(IntPtr msg, string str, IntPtr data);
+        private static extern bool SetProp(IntPtr hWnd, string lpString, IntPtr hData);
 
         [DllImport("WtsApi32.dll")]
         private static extern bool WTSRegisterSessionNotification(IntPtr hWnd, [MarshalAs(UnmanagedType.U4)] int dwFlags);
@@ -64,11 +64,11 @@ namespace MlMonApp
         {
             InitializeComponent();
 
-            var parameters = new System.Windows.Interop.WindowInteropHelper(this);
-            parameters.EnsureHandle();
-            hWnd = parameters.Handle;
+            var interopHelper = new System.Windows.Interop.WindowInteropHelper(this);
+            interopHelper.EnsureHandle();
+            hWnd = interopHelper.Handle;
 
-            var source = System.Windows.Interop.HwndSource.FromHwnd(parameters.Handle);
+            var source = System.Windows.Interop.HwndSource.FromHwnd(interopHelper.Handle);
             source.AddHook(MainWindow_WndProc);
 
             bShutdown = false;
